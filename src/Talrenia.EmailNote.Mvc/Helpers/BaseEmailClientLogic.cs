@@ -1,6 +1,7 @@
 using HtmlAgilityPack;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -8,31 +9,24 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Talrenia.Common.Collections;
-using Talrenia.Common.DTO;
 using Talrenia.Common.EFCore;
 using Talrenia.Common.Helpers;
-using Talrenia.Common.Models;
-using Talrenia.Common.Security;
-using Talrenia.Common.Web;
 using Talrenia.EmailNote.Data;
 using Talrenia.EmailNote.Helpers;
 using Talrenia.EmailNote.Models;
-using Talrenia.EmailNote.Mvc.Models;
 using Talrenia.EmailNote.Mvc.ViewModels;
 using Talrenia.Attachments.Common.Helpers;
 using Talrenia.Attachments.Common.Models;
 using Talrenia.Attachments.Common.ViewModels;
 using System.Text.RegularExpressions;
 using System.Web;
-using Talrenia.Common.Helpers.MIME;
-using RazorLight;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Routing;
 
 namespace Talrenia.EmailNote.Mvc.Helpers
 {
-	public abstract class BaseEmailClientLogic<TKey>
+	public abstract class BaseEmailClientLogic<TKey> : BaseEmailNoteLogic
 	  where TKey : struct, IEquatable<TKey>
 	{
 		public readonly IHttpContextAccessor accessor;

@@ -1,7 +1,5 @@
 using Microsoft.AspNetCore.Identity.UI.Services;
 using Talrenia.EmailNote.Data;
-using Talrenia.EmailNote.Enums;
-using Talrenia.EmailNote.Extensions;
 using Talrenia.EmailNote.Helpers;
 using Talrenia.EmailNote.Models;
 
