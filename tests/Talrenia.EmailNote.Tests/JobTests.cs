@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity.UI.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,7 +12,9 @@ using netDumbster.smtp;
 using Talrenia.Attachments.Common.Models;
 using Talrenia.EmailNote.Data;
 using Talrenia.EmailNote.Example;
+using Talrenia.EmailNote.Helpers;
 using Talrenia.EmailNote.Models;
+using Talrenia.EmailNote.Mvc.Helpers;
 using Talrenia.EmailNote.Mvc.ViewModels;
 using Xunit;
 
@@ -33,6 +36,9 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
         }));
     }
 }
+
+public class LongKeyLogic(IHttpContextAccessor accessor, IEmailNoteDbContext<long> context, IEmailClient<long> emailClient, LinkGenerator url)
+    : BaseEmailClientLogic<long>(accessor, context, emailClient, url, null!);
 
 public class JobTests : IClassFixture<ExampleHost>, IDisposable
 {
@@ -100,9 +106,9 @@ public class JobTests : IClassFixture<ExampleHost>, IDisposable
     [Fact]
     public async Task GetEmailBody_WrapsPlainTextInPre()
     {
-        var note = await AddNote("a plain line", false);
+        var note = await AddNote("a <b>plain</b> line", false);
 
-        Assert.Equal("<!DOCTYPE html><html><head></head><body><pre>a plain line</pre></body></html>", await logic.GetEmailBody(note));
+        Assert.Equal("<!DOCTYPE html><html><head></head><body><pre>a &lt;b&gt;plain&lt;/b&gt; line</pre></body></html>", await logic.GetEmailBody(note));
     }
 
     [Fact]
@@ -183,11 +189,12 @@ public class JobTests : IClassFixture<ExampleHost>, IDisposable
     [Fact]
     public async Task Reply_QuotesTheHtmlEmailAndKeepsItsLinks()
     {
-        var note = await AddNote("<html><body><p>Hi</p></body></html>");
+        var note = await AddNote("<html><body><p>Hi</p></body></html>", subject: "<Hello>");
 
         var reply = await logic.Reply<EmailNoteViewModel<int>>(note.IDEmailNote);
 
-        Assert.Equal(("RE: Hello", "alice@example.com"), (reply.EmailNote.Subject, reply.EmailNote.FromAddress));
+        Assert.Equal(("RE: <Hello>", "alice@example.com"), (reply.EmailNote.Subject, reply.EmailNote.FromAddress));
+        Assert.Contains("<b>Subject:</b> &lt;Hello&gt;<br><br><p>Hi</p>", reply.EmailNote.Body);
         Assert.Contains("<hr><br><b>From:</b> bob@example.com<br><b>Sent:</b> Tuesday, December 1, 2026<br><b>To:</b> alice@example.com; carol@example.com; dave@example.com", reply.EmailNote.Body);
         Assert.Equal(7, Assert.Single(reply.EmailNoteLinks).RecordID);
     }
@@ -195,25 +202,40 @@ public class JobTests : IClassFixture<ExampleHost>, IDisposable
     [Fact]
     public async Task Reply_AddressesAllButTheUserAndQuotesPlainTextOnce()
     {
-        var note = await AddNote("Original", false, "re: Hello");
+        var note = await AddNote("Original", false, "re: <Hello>");
 
         var reply = (await logic.Reply<EmailNoteViewModel<int>>(note.IDEmailNote)).EmailNote;
 
-        Assert.Equal(("carol@example.com, dave@example.com, bob@example.com", "re: Hello"), (reply.ToAddress, reply.Subject));
+        Assert.Equal(("carol@example.com, dave@example.com, bob@example.com", "re: <Hello>"), (reply.ToAddress, reply.Subject));
         Assert.StartsWith($"\r\n\r\n{new string('-', 75)}\r\nFrom: bob@example.com\r\n", reply.Body);
-        Assert.EndsWith("Subject: re: Hello\r\n\r\nOriginal", reply.Body);
+        Assert.EndsWith("Subject: re: <Hello>\r\n\r\nOriginal", reply.Body);
     }
 
     [Fact]
     public async Task Forward_QuotesTheEmailForNewAddresses()
     {
-        var note = await AddNote("<p>Hi</p>");
+        var note = await AddNote("<p>Hi</p>", subject: "<Hello>");
 
         var forward = await logic.Forward<EmailNoteViewModel<int>>(note.IDEmailNote);
 
-        Assert.Equal(("FW: Hello", note.IDEmailNote, ""), (forward.EmailNote.Subject, forward.EmailNote.ForwardEmailNoteID, forward.EmailNote.ToAddress));
-        Assert.EndsWith("<b>To:</b> alice@example.com, carol@example.com<br/><b>Subject:</b> Hello<br/><br/><p>Hi</p>", forward.EmailNote.Body);
+        Assert.Equal(("FW: <Hello>", note.IDEmailNote, ""), (forward.EmailNote.Subject, forward.EmailNote.ForwardEmailNoteID, forward.EmailNote.ToAddress));
+        Assert.EndsWith("<b>To:</b> alice@example.com, carol@example.com<br/><b>Subject:</b> &lt;Hello&gt;<br/><br/><p>Hi</p>", forward.EmailNote.Body);
         Assert.Equal(7, Assert.Single(forward.EmailNoteLinks).RecordID);
+    }
+
+    [Fact]
+    public async Task ReplyAndForward_FindTheEmailByANonIntKey()
+    {
+        var services = scope.ServiceProvider;
+        using var context = new EmailNoteDbContext<long>(new DbContextOptionsBuilder<EmailNoteDbContext<long>>().UseSqlite($"Data Source={Path.Combine(host.Folder, "long.db")}").Options, logic.accessor);
+        context.Database.EnsureCreated();
+        var note = new EmailNote<long> { Subject = "Hello", Body = "<p>Hi</p>", IsBodyHtml = true, FromAddress = "bob@example.com", ToAddress = "alice@example.com" };
+        context.EmailNote.Add(note);
+        context.SaveChanges();
+        var longLogic = new LongKeyLogic(logic.accessor, context, new EmailClient<long>(context, services.GetRequiredService<IConfiguration>(), null!), services.GetRequiredService<LinkGenerator>());
+
+        Assert.Equal("RE: Hello", (await longLogic.Reply<EmailNoteViewModel<long>>(note.IDEmailNote)).EmailNote.Subject);
+        Assert.Equal("FW: Hello", (await longLogic.Forward<EmailNoteViewModel<long>>(note.IDEmailNote)).EmailNote.Subject);
     }
 
     [Fact]

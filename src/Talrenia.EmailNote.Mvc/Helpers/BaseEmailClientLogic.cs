@@ -89,7 +89,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 			}
 			else if (!email.IsBodyHtml)
 			{
-				body = $"<!DOCTYPE html><html><head></head><body><pre>{body}</pre></body></html>";
+				body = $"<!DOCTYPE html><html><head></head><body><pre>{HttpUtility.HtmlEncode(body)}</pre></body></html>";
 			}
 
 
@@ -236,7 +236,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 		}
 
 
-		public virtual async Task<LinkedEmail<EmailNoteViewModel>> Reply<EmailNoteViewModel>(int id)
+		public virtual async Task<LinkedEmail<EmailNoteViewModel>> Reply<EmailNoteViewModel>(TKey id)
 		  where EmailNoteViewModel : class, IEmailNoteViewModel<TKey>, new()
 		{
 			LinkedEmail<EmailNoteViewModel> result = new LinkedEmail<EmailNoteViewModel>();
@@ -260,11 +260,11 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				string thinLine = "---------------------------------------------------------------------------";
 				string thickLine = "<hr/>";
 
-				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {existingEmail.FromAddress}" +
+				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
 				  $"{(existingEmail.SentDate.HasValue ? $"<br/><b>Sent:</b> {existingEmail.SentDate.Value.ToString("dddd, MMMM d, yyyy")}" : "")}" +
-				  $"<br/><b>To:</b> {email}";
+				  $"<br/><b>To:</b> {HttpUtility.HtmlEncode(email)}";
 
-				header += $"<br/><b>Subject:</b> {existingEmail.Subject}<br/><br/>";
+				header += $"<br/><b>Subject:</b> {HttpUtility.HtmlEncode(existingEmail.Subject)}<br/><br/>";
 
 
 
@@ -301,7 +301,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				}
 				else if (!existingEmail.IsBodyHtml)
 				{
-					body = header.Replace("@SEPARATOR@", thinLine).Replace("<br/>", "\r\n").Replace("<b>", "").Replace("</b>", "") + existingEmail.Body;
+					body = HttpUtility.HtmlDecode(header.Replace("@SEPARATOR@", thinLine).Replace("<br/>", "\r\n").Replace("<b>", "").Replace("</b>", "")) + existingEmail.Body;
 				}
 
 				newEmail.Body = body;
@@ -318,7 +318,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 			return result;
 		}
 
-		public virtual async Task<LinkedEmail<EmailNoteViewModel>> Forward<EmailNoteViewModel>(int? id)
+		public virtual async Task<LinkedEmail<EmailNoteViewModel>> Forward<EmailNoteViewModel>(TKey? id)
 		  where EmailNoteViewModel : class, IEmailNoteViewModel<TKey>, new()
 		{
 			LinkedEmail<EmailNoteViewModel> result = new LinkedEmail<EmailNoteViewModel>();
@@ -337,11 +337,11 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 
 				string thinLine = "---------------------------------------------------------------------------";
 				string thickLine = "<hr/>";
-				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {existingEmail.FromAddress}" +
+				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
 				  $"{(existingEmail.SentDate.HasValue ? $"<br/><b>Sent:</b> {existingEmail.SentDate.Value.ToString("dddd, MMMM d, yyyy")}" : "")}" +
-				  $"<br/><b>To:</b> {existingEmail.ToAddress}";
+				  $"<br/><b>To:</b> {HttpUtility.HtmlEncode(existingEmail.ToAddress)}";
 
-				header += $"<br/><b>Subject:</b> {existingEmail.Subject}<br/><br/>";
+				header += $"<br/><b>Subject:</b> {HttpUtility.HtmlEncode(existingEmail.Subject)}<br/><br/>";
 
 				var body = "";
 
@@ -367,7 +367,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				}
 				else if (!existingEmail.IsBodyHtml)
 				{
-					body = header.Replace("@SEPARATOR@", thinLine).Replace("<br/>", "\r\n").Replace("<b>", "").Replace("</b>", "") + existingEmail.Body;
+					body = HttpUtility.HtmlDecode(header.Replace("@SEPARATOR@", thinLine).Replace("<br/>", "\r\n").Replace("<b>", "").Replace("</b>", "")) + existingEmail.Body;
 				}
 
 				newEmail.Body = body;
