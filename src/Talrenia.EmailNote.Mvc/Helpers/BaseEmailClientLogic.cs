@@ -116,13 +116,13 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 			var file = db.Attachment.Find(id);
 
 
-			var filePath = Path.GetExtension(file.FileName);
+			var extension = Path.GetExtension(file.FileName);
 
 
 			// Get the MIME type
 			var provider = new FileExtensionContentTypeProvider();
 			string? contentType;
-			if (!provider.TryGetContentType(filePath, out contentType))
+			if (!provider.TryGetContentType(extension, out contentType))
 			{
 				contentType = "application/octet-stream";
 			}
@@ -243,7 +243,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 			var existingEmail = await db.EmailNote.FindAsync(id);
 			if (existingEmail != null)
 			{
-				var email = "";
+				var recipients = "";
 				var addresses = new HashSet<string>(existingEmail.ToAddress.Split(',').Select(a => a.Trim()).ToList(), StringComparer.InvariantCulture);
 				if (!string.IsNullOrEmpty(existingEmail.CCAddress))
 				{
@@ -252,7 +252,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				}
 				var config = await EmailClient.GetConfigurationSettings(db.UserName);
 
-				email = string.Join("; ", addresses);
+				recipients = string.Join("; ", addresses);
 
 				string header = "";
 
@@ -262,7 +262,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 
 				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
 				  $"{(existingEmail.SentDate.HasValue ? $"<br/><b>Sent:</b> {existingEmail.SentDate.Value.ToString("dddd, MMMM d, yyyy")}" : "")}" +
-				  $"<br/><b>To:</b> {HttpUtility.HtmlEncode(email)}";
+				  $"<br/><b>To:</b> {HttpUtility.HtmlEncode(recipients)}";
 
 				header += $"<br/><b>Subject:</b> {HttpUtility.HtmlEncode(existingEmail.Subject)}<br/><br/>";
 
@@ -557,22 +557,22 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 
 		public string GetTableTagGroup(string TableName)
 		{
-			string? kq = null;
+			string? tagGroup = null;
 
-			var l = db.SysEmailNoteTagGroup.Where(a => a.TableName != null).ToList();
-			foreach (var a in l)
+			var tagGroups = db.SysEmailNoteTagGroup.Where(a => a.TableName != null).ToList();
+			foreach (var a in tagGroups)
 			{
 				var TableNames = a.TableName.Split(',');
 				foreach (var tableName in TableNames)
 				{
 					if (tableName.Trim() == TableName)
 					{
-						kq = a.SysValue;
+						tagGroup = a.SysValue;
 						break;
 					}
 				}
 			}
-			return kq;
+			return tagGroup;
 		}
 
 		public IQueryable<SelectListItem> GetEmailNoteTags(string TableName)
