@@ -21,7 +21,6 @@ using Talrenia.Attachments.Common.ViewModels;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Routing;
 
 namespace Talrenia.EmailNote.Mvc.Helpers
@@ -100,8 +99,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 
 				await EmbeddedImages(doc.DocumentNode, email);
 
-				var html = doc.DocumentNode.OuterHtml;
-				body = html;
+				body = doc.DocumentNode.OuterHtml;
 			}
 			catch (Exception)
 			{
@@ -130,10 +128,10 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 			var IAttachments = attachmentDispatcher.GetIAttachments(file);
 			if (IAttachments != null)
 			{
-				var fileStream = await IAttachments!.DownloadStreamingAsync(file.IDAttachment, false);
+				var fileStream = await IAttachments.DownloadStreamingAsync(file.IDAttachment, false);
 
 				result = new FileStreamResult(fileStream!, contentType);
-				((FileStreamResult)result).FileDownloadName = file.FileName;
+				result.FileDownloadName = file.FileName;
 			}
 			return result;
 		}
@@ -170,8 +168,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				var doc = new HtmlDocument();
 				doc.LoadHtml(note.Body);
 				await EmbeddedImages(doc.DocumentNode, note);
-				var html = doc.DocumentNode.OuterHtml;
-				note.Body = html;
+				note.Body = doc.DocumentNode.OuterHtml;
 			}
 			catch (Exception)
 			{
@@ -243,7 +240,6 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 			var existingEmail = await db.EmailNote.FindAsync(id);
 			if (existingEmail != null)
 			{
-				var recipients = "";
 				var addresses = new HashSet<string>(existingEmail.ToAddress.Split(',').Select(a => a.Trim()).ToList(), StringComparer.InvariantCulture);
 				if (!string.IsNullOrEmpty(existingEmail.CCAddress))
 				{
@@ -252,15 +248,12 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				}
 				var config = await EmailClient.GetConfigurationSettings(db.UserName);
 
-				recipients = string.Join("; ", addresses);
-
-				string header = "";
-
+				var recipients = string.Join("; ", addresses);
 
 				string thinLine = "---------------------------------------------------------------------------";
 				string thickLine = "<hr/>";
 
-				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
+				string header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
 				  $"{(existingEmail.SentDate.HasValue ? $"<br/><b>Sent:</b> {existingEmail.SentDate.Value.ToString("dddd, MMMM d, yyyy")}" : "")}" +
 				  $"<br/><b>To:</b> {HttpUtility.HtmlEncode(recipients)}";
 
@@ -333,11 +326,9 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 				var config = await EmailClient.GetConfigurationSettings(db.UserName);
 				newEmail.FromAddress = config.EmailAddress;
 
-				string header = "";
-
 				string thinLine = "---------------------------------------------------------------------------";
 				string thickLine = "<hr/>";
-				header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
+				string header = $"<br/><br/>@SEPARATOR@<br/><b>From:</b> {HttpUtility.HtmlEncode(existingEmail.FromAddress)}" +
 				  $"{(existingEmail.SentDate.HasValue ? $"<br/><b>Sent:</b> {existingEmail.SentDate.Value.ToString("dddd, MMMM d, yyyy")}" : "")}" +
 				  $"<br/><b>To:</b> {HttpUtility.HtmlEncode(existingEmail.ToAddress)}";
 
@@ -395,7 +386,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 
 			if (model.IsBodyHtml)
 			{
-				model.Body = System.Web.HttpUtility.HtmlDecode(model.Body);
+				model.Body = HttpUtility.HtmlDecode(model.Body);
 			}
 			model.ToAddress = model.ToAddress.Replace(";", ",").Trim(' ', ',', ';');
 
@@ -461,9 +452,7 @@ namespace Talrenia.EmailNote.Mvc.Helpers
 
 		public virtual async Task<IEmailNotePrivacyGroups<TKey>?> GetGroup(TKey? id)
 		{
-			var grp = await db.EmailNotePrivacyGroups.FindAsync(id);
-
-			return grp;
+			return await db.EmailNotePrivacyGroups.FindAsync(id);
 		}
 		[HttpPost]
 		[ValidateAntiForgeryToken]
