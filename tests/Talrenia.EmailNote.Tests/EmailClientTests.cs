@@ -40,14 +40,14 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
 public class LongKeyLogic(IHttpContextAccessor accessor, IEmailNoteDbContext<long> context, IEmailClient<long> emailClient, LinkGenerator url)
     : BaseEmailClientLogic<long>(accessor, context, emailClient, url, null!);
 
-public class JobTests : IClassFixture<ExampleHost>, IDisposable
+public class EmailClientTests : IClassFixture<ExampleHost>, IDisposable
 {
     private readonly ExampleHost host;
     private readonly IServiceScope scope;
     private readonly EmailClientLogic logic;
     private readonly IEmailNoteDbContext<int> db;
 
-    public JobTests(ExampleHost host)
+    public EmailClientTests(ExampleHost host)
     {
         this.host = host;
         scope = host.Services.CreateScope();
